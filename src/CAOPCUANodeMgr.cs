@@ -15,6 +15,23 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
     private List<NodeState> m_rootNotifiers;
 
 
+    #region Constructors
+    /// <summary>
+    /// Registers this manager's own namespace, derived from the application URI.
+    /// </summary>
+    public CAOPCUANodeMgr(IServerInternal server, ApplicationConfiguration configuration)
+        : base(server, configuration, configuration.ApplicationUri + "/Tags")
+    {
+        m_server = server;
+        m_systemContext = SystemContext;
+        m_cs = new object();
+        m_sampledItems = new List<CDataChangeMonitoredItem>();
+        m_NodeDictionary = new Dictionary<string, NodeId>();
+        // The base sampling interval in ms; CalculateSamplingInterval divides by it.
+        m_minimumSamplingInterval = 100;
+    }
+    #endregion
+
     #region IDisposable Members
     /// <summary>
     /// An overrideable version of the Dispose.
@@ -579,6 +596,104 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
     }
 
     /// <summary>
+    /// Adds a read-only property such as "EU Units" to a tag, with good quality.
+    /// </summary>
+    public unsafe int CreateTagPropertyWithNodeId(char* sPropertyNodeId, char* sTagNodeId, char* sPropertyName, tagVARIANT* Value)
+    {
+        NodeId propertyNodeId = ParseHostNodeId(sPropertyNodeId);
+        NodeState tagNode = FindPredefinedNode(ParseHostNodeId(sTagNodeId), null);
+
+        if (tagNode == null || FindPredefinedNode(propertyNodeId, null) != null)
+        {
+            return -2147467259;
+        }
+
+        BaseVariableState property = new PropertyState(tagNode);
+        property.ReferenceTypeId = Opc.Ua.ReferenceTypeIds.HasProperty;
+        property.TypeDefinitionId = VariableTypeIds.PropertyType;
+        property.ValueRank = ValueRanks.Scalar;
+        property.Create(SystemContext, propertyNodeId, new QualifiedName(new string(sPropertyName), base.NamespaceIndex), null, true);
+
+        UpdateVariable(base.SystemContext, *Value, 0xC0, 0, ref property);
+
+        tagNode.AddChild((BaseInstanceState)property);
+        m_NodeDictionary.Add(propertyNodeId.Format(), propertyNodeId);
+        AddPredefinedNode(SystemContext, property);
+
+        return 0;
+    }
+
+    /// <summary>
+    /// Sets a tag's value and quality, keeping its writability, and tells its monitored items.
+    /// </summary>
+    public unsafe int UpdateTag(char* sNodeId, tagVARIANT Value, UInt16 Quality)
+    {
+        BaseVariableState variable = FindPredefinedNode(ParseHostNodeId(sNodeId), null) as BaseVariableState;
+
+        if (variable == null)
+        {
+            return -2147467259;
+        }
+
+        UpdateVariable(base.SystemContext, Value, Quality, variable.AccessLevel & AccessLevels.CurrentWrite, ref variable);
+        ReportValueChange(variable);
+
+        return 0;
+    }
+
+    /// <summary>
+    /// Takes a tag out of its folder, the predefined nodes and m_NodeDictionary, together with its
+    /// properties, so the same name and id can be created again.
+    /// </summary>
+    public unsafe int RemoveTag(char* sNodeId)
+    {
+        NodeId nodeId = ParseHostNodeId(sNodeId);
+        BaseVariableState variable = FindPredefinedNode(nodeId, null) as BaseVariableState;
+
+        if (variable == null)
+        {
+            return -2147467259;
+        }
+
+        variable.Parent.RemoveChild(variable);
+        variable.Parent.RemoveReference(Opc.Ua.ReferenceTypeIds.Organizes, false, nodeId);
+
+        List<BaseInstanceState> properties = new List<BaseInstanceState>();
+        variable.GetChildren(SystemContext, properties);
+
+        foreach (BaseInstanceState property in properties)
+        {
+            m_NodeDictionary.Remove(property.NodeId.Format());
+        }
+
+        m_NodeDictionary.Remove(nodeId.Format());
+        DeleteNode(SystemContext, nodeId);
+
+        return 0;
+    }
+
+    /// <summary>
+    /// Answers a client's read with the tag's stored value.
+    /// </summary>
+    private ServiceResult OnRead(ISystemContext context, NodeState node, ref object value)
+    {
+        value = ((BaseVariableState)node).Value;
+        return ServiceResult.Good;
+    }
+
+    /// <summary>
+    /// Stores a client's write to a writable tag, stamps it and tells the tag's monitored items.
+    /// </summary>
+    private ServiceResult OnWrite(ISystemContext context, NodeState node, ref object value)
+    {
+        BaseVariableState variable = (BaseVariableState)node;
+        variable.Value = value;
+        variable.Timestamp = DateTime.UtcNow;
+        ReportValueChange(variable);
+        return ServiceResult.Good;
+    }
+
+    /// <summary>
     /// Does a sample on behalf of monitored items.
     /// </summary>
     public void DoSample(object state)
@@ -620,6 +735,68 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
     }
 
 
+
+    /// <summary>
+    /// Reads a node id text of the host in this manager's namespace, as CreateTagWithNodeId does.
+    /// </summary>
+    private unsafe NodeId ParseHostNodeId(char* sNodeIdIdentifierText)
+    {
+        return NodeId.Parse(string.Format("ns={0};{1}", base.NamespaceIndex, new string(sNodeIdIdentifierText)));
+    }
+
+    /// <summary>
+    /// Sets the variable's value and data type from the VARIANT, its status from the OPC DA
+    /// quality word, its timestamp, and read or read-write access.
+    /// </summary>
+    private unsafe void UpdateVariable(ISystemContext context, tagVARIANT Value, UInt16 Quality, int IsWritable, ref BaseVariableState variable)
+    {
+        switch (Value.vt)
+        {
+            case 2: variable.Value = Value.iVal; variable.DataType = DataTypeIds.Int16; break;
+            case 3: variable.Value = Value.lVal; variable.DataType = DataTypeIds.Int32; break;
+            case 4: variable.Value = Value.fltVal; variable.DataType = DataTypeIds.Float; break;
+            case 5: variable.Value = Value.dblVal; variable.DataType = DataTypeIds.Double; break;
+            case 7: variable.Value = DateTime.FromOADate(Value.date); variable.DataType = DataTypeIds.DateTime; break;
+            case 8: variable.Value = new string(Value.bstrVal); variable.DataType = DataTypeIds.String; break;
+            case 11: variable.Value = Value.boolVal != 0; variable.DataType = DataTypeIds.Boolean; break;
+            case 16: variable.Value = Value.cVal; variable.DataType = DataTypeIds.SByte; break;
+            case 17: variable.Value = Value.bVal; variable.DataType = DataTypeIds.Byte; break;
+            case 18: variable.Value = Value.uiVal; variable.DataType = DataTypeIds.UInt16; break;
+            case 19: variable.Value = Value.ulVal; variable.DataType = DataTypeIds.UInt32; break;
+            case 20: variable.Value = Value.llVal; variable.DataType = DataTypeIds.Int64; break;
+            case 21: variable.Value = Value.ullVal; variable.DataType = DataTypeIds.UInt64; break;
+            case 22: variable.Value = Value.intVal; variable.DataType = DataTypeIds.Int32; break;
+            case 23: variable.Value = Value.uintVal; variable.DataType = DataTypeIds.UInt32; break;
+        }
+
+        // The top two bits of the OPC DA quality tell good (0xC0), uncertain (0x40) or bad.
+        switch (Quality & 0xC0)
+        {
+            case 0xC0: variable.StatusCode = StatusCodes.Good; break;
+            case 0x40: variable.StatusCode = StatusCodes.Uncertain; break;
+            default: variable.StatusCode = StatusCodes.Bad; break;
+        }
+
+        variable.Timestamp = DateTime.UtcNow;
+        variable.AccessLevel = (IsWritable != 0) ? (byte)(AccessLevels.CurrentRead | AccessLevels.CurrentWrite) : AccessLevels.CurrentRead;
+        variable.UserAccessLevel = variable.AccessLevel;
+    }
+
+    /// <summary>
+    /// Tells the monitored items of the node, if any, that its value changed.
+    /// </summary>
+    private void ReportValueChange(NodeState node)
+    {
+        CMonitoredNode monitoredNode = node.Handle as CMonitoredNode;
+
+        if (monitoredNode != null)
+        {
+            lock (m_cs)
+            {
+                monitoredNode.ValueChanged(base.SystemContext);
+            }
+        }
+    }
 
     private BaseObjectState CreateObjNode(BaseObjectState nodeParent, 
         string sDisplayName,  string sQualifiedName, string sNodeIdIdentifierText)

@@ -42,18 +42,16 @@ partial class CAOPCUAServer : StandardServer
     }
 
     /// <summary>
-    /// Always reports 0; the node manager's outcome is not passed back to the host.
+    /// Returns the node manager's result to the host: 0, or -2147467259 for an unknown node id.
     /// </summary>
     unsafe public int UpdateTag(char* sNodeId, tagVARIANT* Value, ushort Quality)
     {
-        m_AOPCNodeMgr.UpdateTag(sNodeId, *Value, Quality);
-        return 0;
+        return m_AOPCNodeMgr.UpdateTag(sNodeId, *Value, Quality);
     }
 
     unsafe public int RemoveTag(char* sNodeId)
     {
-        m_AOPCNodeMgr.RemoveTag(sNodeId);
-        return 0;
+        return m_AOPCNodeMgr.RemoveTag(sNodeId);
     }
 
     public void SessionManager_ImpersonateUser(Opc.Ua.Server.Session session, ImpersonateEventArgs args)
@@ -88,6 +86,19 @@ partial class CAOPCUAServer : StandardServer
             VerifyCertificate(x509Token.Certificate);
             args.Identity = new UserIdentity(x509Token);
             return;
+        }
+    }
+
+    /// <summary>
+    /// No account store exists, so every user is accepted but one with an empty name or password,
+    /// which is rejected by throwing, as SessionManager_ImpersonateUser expects.
+    /// </summary>
+    private void VerifyPassword(string userName, string password)
+    {
+        if (String.IsNullOrEmpty(userName) || String.IsNullOrEmpty(password))
+        {
+            throw new ServiceResultException(new ServiceResult(StatusCodes.BadIdentityTokenRejected,
+                                new LocalizedText("An empty user name or password is not accepted.")));
         }
     }
 
