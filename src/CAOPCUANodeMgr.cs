@@ -43,6 +43,16 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
         {
             try
             {
+                // The sampling timer stops with the manager, even while sampled items remain.
+                lock (m_cs)
+                {
+                    if (m_samplingTimer != null)
+                    {
+                        m_samplingTimer.Dispose();
+                        m_samplingTimer = null;
+                    }
+                }
+
                 // base.Dispose still runs when NativeDispose throws, because of the finally block.
                 NativeDispose();
             }
