@@ -90,7 +90,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
 
         // create the address space.
 
-        Utils.Trace("CAOPCUANodeMgr::CreateAddressSpace begin", new object[0]);
+        Utils.Trace("CAOPCUANodeMgr::CreateAddressSpace begin");
         base.CreateAddressSpace(externalReferences);
 
 
@@ -126,7 +126,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
 
 
 
-        Utils.Trace("CAOPCUANodeMgr::CreateAddressSpace end", new object[0]);
+        Utils.Trace("CAOPCUANodeMgr::CreateAddressSpace end");
 
         //Demo add Time Zone node
         CreateServerTimezoneNode();
@@ -471,7 +471,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
         IList<bool> processedItems,
         IList<ServiceResult> errors)
     {
-        Utils.Trace("[CAOPCUANodeMgr::SetMonitoringMode] begin", new object[0]);
+        Utils.Trace("[CAOPCUANodeMgr::SetMonitoringMode] begin");
 
         ServerSystemContext systemContext = m_systemContext.Copy(context);
         lock (m_cs)
@@ -489,7 +489,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
                 processedItems[ii] = processed;
             }
 
-            Utils.Trace("[CAOPCUANodeMgr::SetMonitoringMode] end", new object[0]);
+            Utils.Trace("[CAOPCUANodeMgr::SetMonitoringMode] end");
         }
     }
 
@@ -1133,7 +1133,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
         MonitoredItemModifyRequest itemToModify,
         out MonitoringFilterResult filterError)
     {
-        Utils.Trace("[CAOPCUANodeMgr::ModifyMonitoredItem] begin", new object[0]);
+        Utils.Trace("[CAOPCUANodeMgr::ModifyMonitoredItem] begin");
 
         DataChangeFilter filter = null;
         Range range = null;
@@ -1207,7 +1207,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
             filter,
             range);
 
-        Utils.Trace("[CAOPCUANodeMgr::ModifyMonitoredItem] end", new object[0]);
+        Utils.Trace("[CAOPCUANodeMgr::ModifyMonitoredItem] end");
 
         return ServiceResult.Good;
     }
