@@ -219,7 +219,7 @@ partial class CAOPCUAServer : StandardServer
     /// </summary>
     private void VerifyCertificate(X509Certificate2 x509Certificate)
     {
-        string subject;
+        string message;
         try
         {
             // Any validator failure is rethrown as BadIdentityTokenRejected with the subject in
@@ -228,9 +228,9 @@ partial class CAOPCUAServer : StandardServer
         }
         catch (System.Exception e)
         {
-            subject = string.Format("'{0}' is not a trusted user certificate.", x509Certificate.Subject);
+            message = string.Format("'{0}' is not a trusted user certificate.", x509Certificate.Subject);
             throw new ServiceResultException(new ServiceResult(StatusCodes.BadIdentityTokenRejected,
-                                new LocalizedText(subject), e));
+                                new LocalizedText(message), e));
         }
     }
 }
