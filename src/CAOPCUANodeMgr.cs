@@ -717,8 +717,8 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
                     CDataChangeMonitoredItem monitoredItem = m_sampledItems[ii];
                     // One timer ticks at the base interval for all items. An item is due when its
                     // remaining time is less than one tick.
-                    double samplingInterval = monitoredItem.GetTimeToNextSample();
-                    if (samplingInterval < m_minimumSamplingInterval)
+                    double timeToNextSample = monitoredItem.GetTimeToNextSample();
+                    if (timeToNextSample < m_minimumSamplingInterval)
                     {
                         monitoredItem.ValueChanged(base.SystemContext, (NodeState)state);
                     }
