@@ -626,7 +626,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
 
         UpdateVariable(base.SystemContext, *Value, 0xC0, 0, ref property);
 
-        tagNode.AddChild((BaseInstanceState)property);
+        tagNode.AddChild(property);
         m_NodeDictionary.Add(propertyNodeId.Format(), propertyNodeId);
         AddPredefinedNode(SystemContext, property);
 
@@ -852,12 +852,10 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
             samplingInterval = variable.MinimumSamplingInterval;
         }
 
-        double sampledItemsDivisor = m_minimumSamplingInterval;
-
         // check if sampling interval to a multiple of the minimum sampling rate.
-        if (((int)samplingInterval % (int)sampledItemsDivisor) != 0)
+        if (((int)samplingInterval % (int)m_minimumSamplingInterval) != 0)
         {
-            samplingInterval = (int)(((int)(samplingInterval / sampledItemsDivisor)) + 1);
+            samplingInterval = (int)(samplingInterval / m_minimumSamplingInterval) + 1;
             samplingInterval = m_minimumSamplingInterval * samplingInterval;
         }
 
@@ -1380,8 +1378,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
         serverTimezone.UserAccessLevel = AccessLevels.CurrentRead;
         // The stack's time-zone offset is in minutes and is negated here into a bias. A zone at
         // UTC+1 has offset 60 and is stored as -60.
-        var timeZoneOffSet = (short)-Utils.GetTimeZoneInfo().Offset;
-        serverTimezone.Value = timeZoneOffSet;
+        serverTimezone.Value = (short)-Utils.GetTimeZoneInfo().Offset;
         server.AddChild(serverTimezone);
         AddPredefinedNode(base.SystemContext, serverTimezone);
 
