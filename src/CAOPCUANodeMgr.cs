@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
 using Opc.Ua;
 using Opc.Ua.Server;
 
@@ -760,23 +761,23 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
     /// </summary>
     private unsafe void UpdateVariable(ISystemContext context, tagVARIANT Value, UInt16 Quality, int IsWritable, ref BaseVariableState variable)
     {
-        switch (Value.vt)
+        switch ((VarEnum)Value.vt)
         {
-            case 2: variable.Value = Value.iVal; variable.DataType = DataTypeIds.Int16; break;
-            case 3: variable.Value = Value.lVal; variable.DataType = DataTypeIds.Int32; break;
-            case 4: variable.Value = Value.fltVal; variable.DataType = DataTypeIds.Float; break;
-            case 5: variable.Value = Value.dblVal; variable.DataType = DataTypeIds.Double; break;
-            case 7: variable.Value = DateTime.FromOADate(Value.date); variable.DataType = DataTypeIds.DateTime; break;
-            case 8: variable.Value = new string(Value.bstrVal); variable.DataType = DataTypeIds.String; break;
-            case 11: variable.Value = Value.boolVal != 0; variable.DataType = DataTypeIds.Boolean; break;
-            case 16: variable.Value = Value.cVal; variable.DataType = DataTypeIds.SByte; break;
-            case 17: variable.Value = Value.bVal; variable.DataType = DataTypeIds.Byte; break;
-            case 18: variable.Value = Value.uiVal; variable.DataType = DataTypeIds.UInt16; break;
-            case 19: variable.Value = Value.ulVal; variable.DataType = DataTypeIds.UInt32; break;
-            case 20: variable.Value = Value.llVal; variable.DataType = DataTypeIds.Int64; break;
-            case 21: variable.Value = Value.ullVal; variable.DataType = DataTypeIds.UInt64; break;
-            case 22: variable.Value = Value.intVal; variable.DataType = DataTypeIds.Int32; break;
-            case 23: variable.Value = Value.uintVal; variable.DataType = DataTypeIds.UInt32; break;
+            case VarEnum.VT_I2: variable.Value = Value.iVal; variable.DataType = DataTypeIds.Int16; break;
+            case VarEnum.VT_I4: variable.Value = Value.lVal; variable.DataType = DataTypeIds.Int32; break;
+            case VarEnum.VT_R4: variable.Value = Value.fltVal; variable.DataType = DataTypeIds.Float; break;
+            case VarEnum.VT_R8: variable.Value = Value.dblVal; variable.DataType = DataTypeIds.Double; break;
+            case VarEnum.VT_DATE: variable.Value = DateTime.FromOADate(Value.date); variable.DataType = DataTypeIds.DateTime; break;
+            case VarEnum.VT_BSTR: variable.Value = new string(Value.bstrVal); variable.DataType = DataTypeIds.String; break;
+            case VarEnum.VT_BOOL: variable.Value = Value.boolVal != 0; variable.DataType = DataTypeIds.Boolean; break;
+            case VarEnum.VT_I1: variable.Value = Value.cVal; variable.DataType = DataTypeIds.SByte; break;
+            case VarEnum.VT_UI1: variable.Value = Value.bVal; variable.DataType = DataTypeIds.Byte; break;
+            case VarEnum.VT_UI2: variable.Value = Value.uiVal; variable.DataType = DataTypeIds.UInt16; break;
+            case VarEnum.VT_UI4: variable.Value = Value.ulVal; variable.DataType = DataTypeIds.UInt32; break;
+            case VarEnum.VT_I8: variable.Value = Value.llVal; variable.DataType = DataTypeIds.Int64; break;
+            case VarEnum.VT_UI8: variable.Value = Value.ullVal; variable.DataType = DataTypeIds.UInt64; break;
+            case VarEnum.VT_INT: variable.Value = Value.intVal; variable.DataType = DataTypeIds.Int32; break;
+            case VarEnum.VT_UINT: variable.Value = Value.uintVal; variable.DataType = DataTypeIds.UInt32; break;
         }
 
         // The top two bits of the OPC DA quality tell good (0xC0), uncertain (0x40) or bad.

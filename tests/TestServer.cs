@@ -34,10 +34,10 @@ unsafe class TestServer : IDisposable
     public static tagVARIANT Variant(object value)
     {
         tagVARIANT variant = new tagVARIANT();
-        if (value is int) { variant.vt = 3; variant.lVal = (int)value; }
-        else if (value is double) { variant.vt = 5; variant.dblVal = (double)value; }
-        else if (value is bool) { variant.vt = 11; variant.boolVal = (short)((bool)value ? -1 : 0); }
-        else { variant.vt = 8; variant.bstrVal = (char*)Marshal.StringToBSTR((string)value); }
+        if (value is int) { variant.vt = (ushort)VarEnum.VT_I4; variant.lVal = (int)value; }
+        else if (value is double) { variant.vt = (ushort)VarEnum.VT_R8; variant.dblVal = (double)value; }
+        else if (value is bool) { variant.vt = (ushort)VarEnum.VT_BOOL; variant.boolVal = (short)((bool)value ? -1 : 0); }
+        else { variant.vt = (ushort)VarEnum.VT_BSTR; variant.bstrVal = (char*)Marshal.StringToBSTR((string)value); }
         return variant;
     }
 

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Runtime.InteropServices;
 using Opc.Ua;
 
 unsafe class Program
@@ -37,10 +38,10 @@ unsafe class Program
             bool flag;
             fixed (char* name = nameValue[0], text = nameValue[1])
             {
-                if (int.TryParse(nameValue[1], out integer)) { value.vt = 3; value.lVal = integer; }
-                else if (double.TryParse(nameValue[1], NumberStyles.Float, CultureInfo.InvariantCulture, out number)) { value.vt = 5; value.dblVal = number; }
-                else if (bool.TryParse(nameValue[1], out flag)) { value.vt = 11; value.boolVal = (short)(flag ? -1 : 0); }
-                else { value.vt = 8; value.bstrVal = text; }
+                if (int.TryParse(nameValue[1], out integer)) { value.vt = (ushort)VarEnum.VT_I4; value.lVal = integer; }
+                else if (double.TryParse(nameValue[1], NumberStyles.Float, CultureInfo.InvariantCulture, out number)) { value.vt = (ushort)VarEnum.VT_R8; value.dblVal = number; }
+                else if (bool.TryParse(nameValue[1], out flag)) { value.vt = (ushort)VarEnum.VT_BOOL; value.boolVal = (short)(flag ? -1 : 0); }
+                else { value.vt = (ushort)VarEnum.VT_BSTR; value.bstrVal = text; }
 
                 Console.WriteLine("CreateTagWithNodeId {0} = {1}", nameValue[0], server.CreateTagWithNodeId(name, &value, 0xC0, 1, mapNameNodeId));
             }
