@@ -940,9 +940,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
         initialValue.SourceTimestamp = DateTime.MinValue;
         initialValue.StatusCode = StatusCodes.Good;
 
-        NodeState foundNode = FindPredefinedNode(source.NodeId, null);
-
-        BaseVariableState foundVariable = foundNode as BaseVariableState;
+        BaseVariableState foundVariable = FindPredefinedNode(source.NodeId, null) as BaseVariableState;
         
         // return Bad if the node does not exist.
         if (foundVariable == null)
